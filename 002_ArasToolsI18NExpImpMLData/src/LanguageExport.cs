@@ -111,7 +111,7 @@ namespace Aras.Tools.I18N.ExpImpMLData
 					string propList = xmlProperties.GetAttribute("list").Trim().ToLower();
 					if (propList != String.Empty)
 					{
-						properties = new ArrayList(propList.Split(','));
+						properties = new ArrayList(propList.Replace(" ", "").Split(','));
 					}
 				}
 				itForExport[itName] = properties;

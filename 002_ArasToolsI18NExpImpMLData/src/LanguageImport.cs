@@ -68,7 +68,7 @@ namespace Aras.Tools.I18N.ExpImpMLData
                 {
                     string requestedProps = itProps.GetAttribute("list").Trim().ToLower();
                     if (requestedProps != String.Empty)
-                        mlProps = new ArrayList(requestedProps.Split(','));
+                        mlProps = new ArrayList(requestedProps.Replace(" ", "").Split(','));
                 }
                 // Listing an item type twice keeps only the last element's property list.
                 itForImport[itName] = mlProps;
@@ -110,7 +110,7 @@ namespace Aras.Tools.I18N.ExpImpMLData
                 {
                     #region Import
                     //get corresponding ItemType instance_data table name
-                    string itName = fileName.Substring(fileName.LastIndexOf("\\") + 1).Replace(".xml", "");
+                    string itName = Path.GetFileName(fileName).Replace(".xml", "");
                     // When the item type is not found, its own name is used as the table name.
                     string sqlQuery = "SELECT instance_data FROM ITEMTYPE WHERE name = @name";
                     SqlCommand command = new SqlCommand(sqlQuery, connection);
