@@ -491,7 +491,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 				// and split them as a single set; the order of the resulting nodes is the order of
 				// import.
 				doc.LoadXml("<AML>" + xmlAML + "</AML>");
-				CItemHelper.applyXSL(doc, "build.xsl");
+				CItemHelper.ApplyXsl(doc, "build.xsl");
 				nodes = doc.SelectNodes("AML/Item");
 			}
 			catch (SystemException sysException)

@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using Aras.IOM;
 
 namespace Aras.Tools.SolutionUpgrade
 {
@@ -24,6 +25,20 @@ namespace Aras.Tools.SolutionUpgrade
             faultstring = fstring;
             faultdetail = fdetail;
             faultcode = fcode;
+        }
+
+        public CItemException(int fcode, string fstring, string fdetail) : this(fcode, fstring, fdetail, null)
+        {
+        }
+
+        /// <summary>
+        /// From an error item of the server; a code that is not a number reads as -1.
+        /// </summary>
+        public CItemException(Item errorItem) : this(-1, errorItem.getErrorString(), errorItem.getErrorDetail(), null)
+        {
+            if (!int.TryParse(errorItem.getErrorCode(), out faultcode))
+                faultcode = -1;
+            data = errorItem.dom;
         }
     }
 }

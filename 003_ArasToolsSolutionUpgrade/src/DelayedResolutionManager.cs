@@ -90,7 +90,7 @@ namespace Aras.Tools.SolutionUpgrade
             xn.Attributes.RemoveNamedItem(FIND_LATEST_GEN_ATTR);
             string id = xn.InnerText;
             string itemtype = xn.Attributes["type"].Value;
-            xn.InnerText = reqHelper.GetCurentIdOfVersion(id, itemtype);
+            xn.InnerText = reqHelper.GetCurrentIdOfVersion(id, itemtype);
             return doc.OuterXml;
         }
 
