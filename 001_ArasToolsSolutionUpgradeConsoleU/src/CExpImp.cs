@@ -461,7 +461,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 						path2file = file;
 						XmlDocument amlFile = new XmlDocument();
 						amlFile.Load(file);
-						string tempKeyName = file.Remove(0, file.LastIndexOf("\\") + 1);
+						string tempKeyName = Path.GetFileName(file);
 						// Strips a four-character extension such as ".xml" from the file name,
 						// e.g. "Part.xml" becomes "Part". The result is kept on the item as
 						// tempKeyName so the keyed name can be logged after build.xsl has

@@ -28,11 +28,12 @@ namespace Aras.Tools.SolutionUpgrade
         }
 
         /// <summary>
-        /// Without settings the document is written indented.
+        /// Without settings the document is written indented, with no XML declaration: the import joins
+        /// the files of a package into one document.
         /// </summary>
         public void XmlDocumentSaveWithSettings(XmlDocument document, string path, XmlWriterSettings settings)
         {
-            using (XmlWriter writer = XmlWriter.Create(path, settings ?? new XmlWriterSettings { Indent = true }))
+            using (XmlWriter writer = XmlWriter.Create(path, settings ?? new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true }))
             {
                 document.Save(writer);
             }
