@@ -140,5 +140,145 @@ namespace Tests
             Assert.Null(doc.SelectSingleNode("//Item[@type='Doc Part Note']"));
             Assert.Contains("<text>check</text>", run.Read("two/docs/Import/Doc/First.xml"));
         }
+    
+        private static string Aml(string items)
+        {
+            return "<AML>" + items + "</AML>";
+        }
+
+        private const string ListFile = "<AML><Item type='List' id='C1000000000000000000000000000000' action='add'><name>Colors</name>"
+            + "<Relationships><Item type='Value' id='C2000000000000000000000000000000' action='add'><value>Red</value></Item></Relationships></Item></AML>";
+        private const string WidgetFile = "<AML><Item type='ItemType' id='W1000000000000000000000000000000' action='add'><name>Widget</name>"
+            + "<Relationships><Item type='Property' id='W2000000000000000000000000000000' action='add'><name>color</name><data_type>list</data_type>"
+            + "<data_source type='List'>C1000000000000000000000000000000</data_source></Item></Relationships></Item></AML>";
+
+        private string Import(string database, params string[] args)
+        {
+            return Console(database, new[] { "import", "release=r1", "dir=" + run.Path_("pkg") }.Concat(args).ToArray());
+        }
+
+        private string Value(string database, string xpath)
+        {
+            XmlNode node = Db(database).SelectSingleNode(xpath);
+            return node == null ? null : node.InnerText;
+        }
+
+        [Fact]
+        public void ImportAppliesThePackageAndRecordsItsDefinitionAndRelease()
+        {
+            Database("Dst", "");
+            run.Write("pkg/imports.mf", "<imports><package name='com.example.colors' path='colors\\Import'/></imports>");
+            run.Write("pkg/colors/Import/List/Colors.xml", ListFile);
+            run.Write("pkg/colors/Import/ItemType/Widget.xml", WidgetFile);
+
+            string log = Import("Dst");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal("Red", Value("Dst", "//Item[@type='Value' and source_id='" + Id("C1") + "']/value"));
+            Assert.Equal(Id("C1"), Value("Dst", "//Item[@id='" + Id("W2") + "']/data_source"));
+            Assert.Equal("com.example.colors", Value("Dst", "//Item[@type='PackageDefinition']/name"));
+            Assert.Equal(2, Db("Dst").SelectNodes("//Item[@type='PackageElement']").Count);
+            Assert.Equal("1", Value("Dst", "//Item[@type='DatabaseUpgrade' and name='com.example.colors' and target_release='r1']/upgrade_status"));
+            Assert.Equal("World", Value("Dst", "//Item[@type='Variable' and name='Logon Allowed To']/value"));
+            Assert.Contains("Set \"Root\" value  for \"Logon Allowed To\" variable", log);
+            Assert.Contains("Item successfully added in packdefinition  id  " + Id("W1") + " type ItemType", log);
+        }
+
+        [Fact]
+        public void ExportedPackageImportsIntoAFreshDatabaseAsItWas()
+        {
+            Database("A", "");
+            run.Write("pkg/imports.mf", "<imports><package name='com.example.colors' path='colors\\Import'/></imports>");
+            run.Write("pkg/colors/Import/List/Colors.xml", ListFile);
+            run.Write("pkg/colors/Import/ItemType/Widget.xml", WidgetFile);
+            Import("A");
+
+            Console("A", "dir=" + run.Path_("out"));
+            File.Copy(run.Path_("pkg/imports.mf"), run.Path_("out/imports.mf"));
+            Database("B", "");
+            Console("B", "import", "release=r1", "dir=" + run.Path_("out"));
+
+            Assert.Equal(0, run.ExitCode);
+            foreach (string id in new[] { "C1", "C2", "W1", "W2" })
+            {
+                XmlNode inA = Db("A").SelectSingleNode("//Item[@id='" + Id(id) + "']"), inB = Db("B").SelectSingleNode("//Item[@id='" + Id(id) + "']");
+                foreach (string property in new[] { "name", "value", "source_id", "data_source", "data_type" })
+                    Assert.Equal(inA.SelectSingleNode(property)?.InnerText, inB.SelectSingleNode(property)?.InnerText);
+            }
+            Assert.Equal(string.Join(",", Db("A").SelectNodes("//element_id").Cast<XmlNode>().Select(n => n.InnerText).OrderBy(n => n)),
+                string.Join(",", Db("B").SelectNodes("//element_id").Cast<XmlNode>().Select(n => n.InnerText).OrderBy(n => n)));
+        }
+
+        [Fact]
+        public void PackagesAreImportedInDependencyOrderWithWarnings()
+        {
+            Database("Dst", Package("com.example.base"));
+            run.Write("pkg/imports.mf", "<imports><package name='com.example.a' path='a'><dependson name='com.example.b'/></package>"
+                + "<package name='com.example.b' path='b'><dependson name='com.example.a'/><dependson name='com.example.missing'/></package>"
+                + "<package name='com.example.c' path='c'/></imports>");
+            foreach (string p in new[] { "a", "b", "c" })
+                run.Write("pkg/" + p + "/List/" + p + ".xml", "<AML><Item type='List' id='" + Id("L" + p) + "' action='add'><name>" + p + "</name></Item></AML>");
+
+            string log = Import("Dst");
+
+            Assert.Contains("There is a circular dependency on package 'com.example.a'", log);
+            Assert.Contains("depends on the package 'com.example.missing' that neither imported in this session nor exists in the database", log);
+            int a = log.IndexOf("Import   com.example.a"), b = log.IndexOf("Import   com.example.b"), c = log.IndexOf("Import   com.example.c");
+            Assert.True(c < b && b < a, log);
+            Assert.NotNull(Value("Dst", "//Item[@type='PackageDependsOn' and name='com.example.a' and source_id=//Item[@type='PackageDefinition' and name='com.example.b']/@id]/name"));
+        }
+
+        [Fact]
+        public void AnExistingItemIsSkippedWithoutMergeAndEditedWithMerge()
+        {
+            Database("Dst", Item("List", "C1", "<name>Colours</name>"));
+            run.Write("pkg/imports.mf", "<imports><package name='com.example.colors' path='colors'/></imports>");
+            run.Write("pkg/colors/List/Colors.xml", ListFile);
+
+            string log = Import("Dst");
+            Assert.Contains("Item successfully skipped   id : " + Id("C1"), log);
+            Assert.Equal("Colours", Value("Dst", "//Item[@id='" + Id("C1") + "']/name"));
+
+            Import("Dst", "merge");
+            Assert.Equal("Colors", Value("Dst", "//Item[@id='" + Id("C1") + "']/name"));
+            Assert.Equal("Red", Value("Dst", "//Item[@type='Value' and source_id='" + Id("C1") + "']/value"));
+        }
+
+        [Fact]
+        public void AReferenceToAnItemLaterInThePackageIsResolvedAtTheEnd()
+        {
+            string types = Item("ItemType", "T1", "<name>Part</name>") + Item("ItemType", "T2", "<name>Maker</name>") + Item("ItemType", "T3", "<name>Part Maker</name>");
+            run.Write("pkg/imports.mf", "<imports><package name='com.example.parts' path='parts'/></imports>");
+            run.Write("pkg/parts/Part/Bolt.xml", "<AML><Item type='Part' id='" + Id("P1") + "' action='add'><name>Bolt</name><Relationships>"
+                + "<Item type='Part Maker' id='" + Id("P2") + "' action='add'><related_id type='Maker'>" + Id("M1") + "</related_id></Item></Relationships></Item>"
+                + "<Item type='Maker' id='" + Id("M1") + "' action='add'><name>Acme</name></Item></AML>");
+
+            foreach (string mode in new[] { "verbose", "fastmode" })
+            {
+                Database("Dst", types);
+                string log = Import("Dst", mode);
+
+                Assert.Equal(0, run.ExitCode);
+                Assert.Contains("DELAYED RESOLUTION: applying AML", log);
+                Assert.Equal(Id("M1"), Value("Dst", "//Item[@type='Part Maker' and source_id='" + Id("P1") + "']/related_id"));
+            }
+        }
+
+        [Fact]
+        public void AFailedPackageIsRecordedAsFailedAndStopsTheRun()
+        {
+            Database("Dst", "");
+            run.Write("pkg/imports.mf", "<imports><package name='com.example.bad' path='bad'/><package name='com.example.good' path='good'><dependson name='com.example.bad'/></package></imports>");
+            run.Write("pkg/bad/List/Bad.xml", "<AML><Item type='List' id='" + Id("B1") + "' action='edit'><name>Bad</name></Item></AML>");
+            run.Write("pkg/good/List/Good.xml", "<AML><Item type='List' id='" + Id("G1") + "' action='add'><name>Good</name></Item></AML>");
+
+            string log = Import("Dst");
+
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("Updating com.example.bad to failed release status", log);
+            Assert.Equal("2", Value("Dst", "//Item[@type='DatabaseUpgrade' and name='com.example.bad']/upgrade_status"));
+            Assert.DoesNotContain("com.example.good", log.Substring(log.IndexOf("Start of importing")));
+            Assert.Null(Value("Dst", "//Item[@id='" + Id("G1") + "']/name"));
+        }
     }
 }

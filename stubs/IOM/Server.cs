@@ -312,7 +312,10 @@ namespace Aras.IOM
             foreach (XmlElement p in req.ChildNodes.OfType<XmlElement>().Where(p => p.Name != "Relationships" && p.Name != "id" && !p.HasAttribute("xml:lang")))
             {
                 var nested = p.SelectSingleNode("Item") as XmlElement;
-                SetProperty(item, p.Name, nested == null ? p.InnerText : Resolve(nested));
+                string value = nested == null ? p.InnerText : Resolve(nested);
+                if ((p.Name == "source_id" || p.Name == "related_id") && value.Length > 0 && ById(value) == null)
+                    throw new Fault("1", "The " + p.Name + " of the " + item.GetAttribute("type") + " refers to no item: " + value);
+                SetProperty(item, p.Name, value);
             }
             SetProperty(item, "keyed_name", KeyedName(item));
             foreach (XmlElement rel in req.SelectNodes("Relationships/Item"))
