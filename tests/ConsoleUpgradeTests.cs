@@ -171,10 +171,13 @@ namespace Tests
             run.Write("pkg/colors/Import/List/Colors.xml", ListFile);
             run.Write("pkg/colors/Import/ItemType/Widget.xml", WidgetFile);
 
-            string log = Import("Dst");
+            string log = Import("Dst", "vlog");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Equal("Red", Value("Dst", "//Item[@type='Value' and source_id='" + Id("C1") + "']/value"));
+            string release = Db("Dst").SelectSingleNode("//Item[@type='DatabaseUpgrade']/@id").Value;
+            string file = Value("Dst", "//Item[@type='DatabaseUpgradeLogFile' and source_id='" + release + "']/related_id");
+            Assert.Contains("Updating com.example.colors to success release status", File.ReadAllText(run.Path_("Dst.files/" + file + "/com.example.colors_log.txt")));
             Assert.Equal(Id("C1"), Value("Dst", "//Item[@id='" + Id("W2") + "']/data_source"));
             Assert.Equal("com.example.colors", Value("Dst", "//Item[@type='PackageDefinition']/name"));
             Assert.Equal(2, Db("Dst").SelectNodes("//Item[@type='PackageElement']").Count);
@@ -279,6 +282,25 @@ namespace Tests
             Assert.Equal("2", Value("Dst", "//Item[@type='DatabaseUpgrade' and name='com.example.bad']/upgrade_status"));
             Assert.DoesNotContain("com.example.good", log.Substring(log.IndexOf("Start of importing")));
             Assert.Null(Value("Dst", "//Item[@id='" + Id("G1") + "']/name"));
+        }
+    
+        [Fact]
+        public void TheCorePackagesUpgradeItemsThatExistAreAppliedBeforeAnyPackage()
+        {
+            Database("Dst", "");
+            run.Write("pkg/imports.mf", "<imports><package name='com.aras.innovator.core' path='.'/></imports>");
+            string core = "pkg/com/aras/innovator/core/";
+            foreach (string file in new[] { "Lists/DBUpgradeType", "Lists/DBUpgadeStatus", "Forms/DatabaseUpgrade", "RelationshipTypes/DatabaseUpgradePatch", "RelationshipTypes/DatabaseUpgradeLogFile" })
+                run.Write(core + file + ".xml", "<AML><Item type='" + file.Split('/')[0].TrimEnd('s') + "' id='" + Id(file.Length.ToString()) + "' action='edit'><name>x</name></Item></AML>");
+            run.Write(core + "ItemTypes/DatabaseUpgrade.xml", "<AML><Item type='ItemType' id='5EED0000000000000000000000000019' action='edit'><label>Database Upgrade</label></Item></AML>");
+            run.Write(core + "Variables/Logon Allowed To.xml", "<AML><Item type='Variable' id='" + Id("5EED") + "' action='edit'><value>x</value></Item></AML>");
+            // The package's own import fails on its first item, before its ItemTypes are applied.
+            run.Write(core + "Lists/Missing.xml", "<AML><Item type='List' id='" + Id("AAA") + "' action='edit'><name>Missing</name></Item></AML>");
+
+            Import("Dst");
+
+            Assert.Equal(1, run.ExitCode);
+            Assert.Equal("Database Upgrade", Value("Dst", "//Item[@id='5EED0000000000000000000000000019']/label"));
         }
     }
 }
