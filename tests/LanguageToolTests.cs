@@ -17,7 +17,7 @@ namespace Tests
         private string Tool(string mode, string config)
         {
             run.Write("config.xml", "<config>" + config + "</config>");
-            run.Start(Exe, mode, "-config_file:config.xml", "-folder:" + run.Path_("data"), "-log_file:tool.log", "-server:.", "-db:I18N", "-log_level:high");
+            run.Start(Exe, mode, "-config_file:config.xml", "-folder:data", "-log_file:tool.log", "-server:.", "-db:I18N", "-log_level:high");
             return run.Read("tool.log");
         }
 

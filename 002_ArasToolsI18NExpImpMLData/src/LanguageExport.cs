@@ -381,7 +381,7 @@ namespace Aras.Tools.I18N.ExpImpMLData
 
 					// form data for exporting package
 					//
-					string dataFolder = Environment.DataFolder + "\\";
+					string dataFolder = Environment.DataFolder + Path.DirectorySeparatorChar;
 					foreach (Package package in requestedPackages.Values)
 					{
 						package.doc.AppendChild(package.root);

@@ -81,7 +81,7 @@ namespace Aras.Tools.I18N.ExpImpMLData
             try
             {
                 //check input directory
-                string inputFolder = Environment.DataFolder + "\\";
+                string inputFolder = Environment.DataFolder + Path.DirectorySeparatorChar;
                 if (!Directory.Exists(inputFolder))
                     throw new DirectoryNotFoundException("Input directory doesn't exists.");
                 // Every *.xml file in the folder is treated as an item type whose name is the file
