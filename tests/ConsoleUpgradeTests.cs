@@ -82,8 +82,9 @@ namespace Tests
         public void ExportWritesEveryPackageElementAsAnAddOfTheItem()
         {
             Database("Src", Colors + Package("com.example.colors", "List", "C1", "Colors", "ItemType", "W1", "Widget"));
+            Directory.CreateDirectory(run.Path_("out"));
 
-            string log = Console("Src", "dir=" + run.Path_("out"));
+            string log = Console("Src", "dir=out");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("database    Src", log);

@@ -96,7 +96,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 				}
 				else
 				{
-					strPath2MfFileDir = Path2Mf;
+					strPath2MfFileDir = Path.GetFullPath(Path2Mf);
 				}
 			}
 			catch (SystemException ex)
