@@ -97,12 +97,16 @@ namespace Tests
         }
 
         [Fact]
-        public void ExportOfADatabaseWithoutPackagesLogsItAndSucceeds()
+        public void ExportOfADatabaseWithoutPackagesSucceedsAndOfAMissingOneFails()
         {
             Database("Empty", "");
             string log = Console("Empty", "dir=" + run.Path_("out"));
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("**** There is no package definitions in the database ****", log);
+
+            log = Console("Missing", "dir=" + run.Path_("out"));
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("faultdetail: Failed login to Innovator; original error: No file " + run.Path_("Missing.xml"), log);
         }
 
         [Fact]
