@@ -151,11 +151,17 @@ namespace Tests
             return "<AML>" + items + "</AML>";
         }
 
-        private const string ListFile = "<AML><Item type='List' id='C1000000000000000000000000000000' action='add'><name>Colors</name>"
-            + "<Relationships><Item type='Value' id='C2000000000000000000000000000000' action='add'><value>Red</value></Item></Relationships></Item></AML>";
-        private const string WidgetFile = "<AML><Item type='ItemType' id='W1000000000000000000000000000000' action='add'><name>Widget</name>"
-            + "<Relationships><Item type='Property' id='W2000000000000000000000000000000' action='add'><name>color</name><data_type>list</data_type>"
-            + "<data_source type='List'>C1000000000000000000000000000000</data_source></Item></Relationships></Item></AML>";
+        // The README's example package: the list Colors with a value, and the ItemType Widget whose
+        // property takes its values from the list.
+        private const string ListId = "C0000000000000000000000000000001", ValueId = "C0000000000000000000000000000002",
+            WidgetId = "C0000000000000000000000000000003", PropertyId = "C0000000000000000000000000000004";
+
+        private void ExamplePackage()
+        {
+            string example = Path.Combine(Run.Root, "example");
+            foreach (string file in Directory.GetFiles(example, "*", SearchOption.AllDirectories))
+                run.Write("pkg" + file.Substring(example.Length), File.ReadAllText(file));
+        }
 
         private string Import(string database, params string[] args)
         {
@@ -172,33 +178,29 @@ namespace Tests
         public void ImportAppliesThePackageAndRecordsItsDefinitionAndRelease()
         {
             Database("Dst", "");
-            run.Write("pkg/imports.mf", "<imports><package name='com.example.colors' path='colors\\Import'/></imports>");
-            run.Write("pkg/colors/Import/List/Colors.xml", ListFile);
-            run.Write("pkg/colors/Import/ItemType/Widget.xml", WidgetFile);
+            ExamplePackage();
 
             string log = Import("Dst", "vlog");
 
             Assert.Equal(0, run.ExitCode);
-            Assert.Equal("Red", Value("Dst", "//Item[@type='Value' and source_id='" + Id("C1") + "']/value"));
+            Assert.Equal("Red", Value("Dst", "//Item[@type='Value' and source_id='" + ListId + "']/value"));
             string release = Db("Dst").SelectSingleNode("//Item[@type='DatabaseUpgrade']/@id").Value;
             string file = Value("Dst", "//Item[@type='DatabaseUpgradeLogFile' and source_id='" + release + "']/related_id");
             Assert.Contains("Updating com.example.colors to success release status", File.ReadAllText(run.Path_("Dst.files/" + file + "/com.example.colors_log.txt")));
-            Assert.Equal(Id("C1"), Value("Dst", "//Item[@id='" + Id("W2") + "']/data_source"));
+            Assert.Equal(ListId, Value("Dst", "//Item[@id='" + PropertyId + "']/data_source"));
             Assert.Equal("com.example.colors", Value("Dst", "//Item[@type='PackageDefinition']/name"));
             Assert.Equal(2, Db("Dst").SelectNodes("//Item[@type='PackageElement']").Count);
             Assert.Equal("1", Value("Dst", "//Item[@type='DatabaseUpgrade' and name='com.example.colors' and target_release='r1']/upgrade_status"));
             Assert.Equal("World", Value("Dst", "//Item[@type='Variable' and name='Logon Allowed To']/value"));
             Assert.Contains("Set \"Root\" value  for \"Logon Allowed To\" variable", log);
-            Assert.Contains("Item successfully added in packdefinition  id  " + Id("W1") + " type ItemType", log);
+            Assert.Contains("Item successfully added in packdefinition  id  " + WidgetId + " type ItemType", log);
         }
 
         [Fact]
         public void ExportedPackageImportsIntoAFreshDatabaseAsItWas()
         {
             Database("A", "");
-            run.Write("pkg/imports.mf", "<imports><package name='com.example.colors' path='colors\\Import'/></imports>");
-            run.Write("pkg/colors/Import/List/Colors.xml", ListFile);
-            run.Write("pkg/colors/Import/ItemType/Widget.xml", WidgetFile);
+            ExamplePackage();
             Import("A");
 
             Console("A", "dir=" + run.Path_("out"));
@@ -207,9 +209,9 @@ namespace Tests
             Console("B", "import", "release=r1", "dir=" + run.Path_("out"));
 
             Assert.Equal(0, run.ExitCode);
-            foreach (string id in new[] { "C1", "C2", "W1", "W2" })
+            foreach (string id in new[] { ListId, ValueId, WidgetId, PropertyId })
             {
-                XmlNode inA = Db("A").SelectSingleNode("//Item[@id='" + Id(id) + "']"), inB = Db("B").SelectSingleNode("//Item[@id='" + Id(id) + "']");
+                XmlNode inA = Db("A").SelectSingleNode("//Item[@id='" + id + "']"), inB = Db("B").SelectSingleNode("//Item[@id='" + id + "']");
                 foreach (string property in new[] { "name", "value", "source_id", "data_source", "data_type" })
                     Assert.Equal(inA.SelectSingleNode(property)?.InnerText, inB.SelectSingleNode(property)?.InnerText);
             }
@@ -239,17 +241,16 @@ namespace Tests
         [Fact]
         public void AnExistingItemIsSkippedWithoutMergeAndEditedWithMerge()
         {
-            Database("Dst", Item("List", "C1", "<name>Colours</name>"));
-            run.Write("pkg/imports.mf", "<imports><package name='com.example.colors' path='colors'/></imports>");
-            run.Write("pkg/colors/List/Colors.xml", ListFile);
+            Database("Dst", "<Item type='List' id='" + ListId + "'><name>Colours</name></Item>");
+            ExamplePackage();
 
             string log = Import("Dst");
-            Assert.Contains("Item successfully skipped   id : " + Id("C1"), log);
-            Assert.Equal("Colours", Value("Dst", "//Item[@id='" + Id("C1") + "']/name"));
+            Assert.Contains("Item successfully skipped   id : " + ListId, log);
+            Assert.Equal("Colours", Value("Dst", "//Item[@id='" + ListId + "']/name"));
 
             Import("Dst", "merge");
-            Assert.Equal("Colors", Value("Dst", "//Item[@id='" + Id("C1") + "']/name"));
-            Assert.Equal("Red", Value("Dst", "//Item[@type='Value' and source_id='" + Id("C1") + "']/value"));
+            Assert.Equal("Colors", Value("Dst", "//Item[@id='" + ListId + "']/name"));
+            Assert.Equal("Red", Value("Dst", "//Item[@type='Value' and source_id='" + ListId + "']/value"));
         }
 
         [Fact]
