@@ -189,6 +189,7 @@ namespace Tests
             Assert.Contains("Updating com.example.colors to success release status", File.ReadAllText(run.Path_("Dst.files/" + file + "/com.example.colors_log.txt")));
             Assert.Equal(ListId, Value("Dst", "//Item[@id='" + PropertyId + "']/data_source"));
             Assert.Equal("com.example.colors", Value("Dst", "//Item[@type='PackageDefinition']/name"));
+            Assert.Equal("Colors", Value("Dst", "//Item[@type='PackageElement' and element_id='" + ListId + "']/name"));
             Assert.Equal(2, Db("Dst").SelectNodes("//Item[@type='PackageElement']").Count);
             Assert.Equal("1", Value("Dst", "//Item[@type='DatabaseUpgrade' and name='com.example.colors' and target_release='r1']/upgrade_status"));
             Assert.Equal("World", Value("Dst", "//Item[@type='Variable' and name='Logon Allowed To']/value"));
