@@ -190,7 +190,7 @@ namespace Tests
             Assert.Equal(ListId, Value("Dst", "//Item[@id='" + PropertyId + "']/data_source"));
             Assert.Equal("com.example.colors", Value("Dst", "//Item[@type='PackageDefinition']/name"));
             Assert.Equal("Colors", Value("Dst", "//Item[@type='PackageElement' and element_id='" + ListId + "']/name"));
-            Assert.Equal(2, Db("Dst").SelectNodes("//Item[@type='PackageElement']").Count);
+            Assert.Equal(7, Db("Dst").SelectNodes("//Item[@type='PackageElement']").Count);
             Assert.Equal("1", Value("Dst", "//Item[@type='DatabaseUpgrade' and name='com.example.colors' and target_release='r1']/upgrade_status"));
             Assert.Equal("World", Value("Dst", "//Item[@type='Variable' and name='Logon Allowed To']/value"));
             Assert.Contains("Set \"Root\" value  for \"Logon Allowed To\" variable", log);
@@ -210,10 +210,14 @@ namespace Tests
             Console("B", "import", "release=r1", "dir=" + run.Path_("out"));
 
             Assert.Equal(0, run.ExitCode);
-            foreach (string id in new[] { ListId, ValueId, WidgetId, PropertyId })
+            var ids = Directory.GetFiles(run.Path_("pkg"), "*.xml", SearchOption.AllDirectories)
+                .SelectMany(f => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(f), "id=\"(\\w{32})\"").Cast<System.Text.RegularExpressions.Match>());
+            Assert.Equal(12, ids.Count());
+            foreach (string id in ids.Select(m => m.Groups[1].Value))
             {
                 XmlNode inA = Db("A").SelectSingleNode("//Item[@id='" + id + "']"), inB = Db("B").SelectSingleNode("//Item[@id='" + id + "']");
-                foreach (string property in new[] { "name", "value", "source_id", "data_source", "data_type" })
+                Assert.Equal(inA.Attributes["type"].Value, inB.Attributes["type"].Value);
+                foreach (string property in new[] { "name", "value", "color", "source_id", "related_id", "relationship_id", "data_source", "data_type" })
                     Assert.Equal(inA.SelectSingleNode(property)?.InnerText, inB.SelectSingleNode(property)?.InnerText);
             }
             Assert.Equal(string.Join(",", Db("A").SelectNodes("//element_id").Cast<XmlNode>().Select(n => n.InnerText).OrderBy(n => n)),
