@@ -9,14 +9,14 @@
     </AML>
   </xsl:template>
 
-  <!-- The item and its relationships are added; an item inlined in relationship_id is merged,
-       one inlined in another property is found by its properties. -->
+  <!-- The item and its relationships are added; an item inlined in relationship_id is merged with
+       its relationships, one inlined in another property is found by its properties. -->
   <xsl:template match="Item">
     <Item>
       <xsl:copy-of select="@*"/>
       <xsl:attribute name="action">
         <xsl:choose>
-          <xsl:when test="parent::relationship_id">merge</xsl:when>
+          <xsl:when test="ancestor::relationship_id">merge</xsl:when>
           <xsl:when test="parent::Relationships or parent::*[local-name()='Result']">add</xsl:when>
           <xsl:otherwise>get</xsl:otherwise>
         </xsl:choose>
