@@ -222,9 +222,17 @@ namespace Aras.Tools.SolutionUpgrade
             return string.IsNullOrEmpty(label) ? itemTypeName : label;
         }
 
+        /// <summary>
+        /// The config_id of the item, or null when there is no item with that id.
+        /// </summary>
+        private string FindConfigId(string id, string type)
+        {
+            return ResultProperty(TryGet("<Item type='" + type + "' id='" + id + "' action='get' select='config_id'/>"), "config_id");
+        }
+
         public string GetConfigId(string id, string type)
         {
-            string configId = ResultProperty(TryGet("<Item type='" + type + "' id='" + id + "' action='get' select='config_id'/>"), "config_id");
+            string configId = FindConfigId(id, type);
             if (string.IsNullOrEmpty(configId))
             {
                 throw new CItemException(-1, "", Message("FailedToGetConfigIdForItemTypeId", type, id));
@@ -237,7 +245,7 @@ namespace Aras.Tools.SolutionUpgrade
         /// </summary>
         public string GetCurrentIdOfVersion(string id, string type)
         {
-            string configId = ResultProperty(TryGet("<Item type='" + type + "' id='" + id + "' action='get' select='config_id'/>"), "config_id") ?? id;
+            string configId = FindConfigId(id, type) ?? id;
             string currentId = ResultProperty(TryGet("<Item type='" + type + "' action='get' select='id'><config_id>" + configId + "</config_id><is_current>1</is_current></Item>"), "id");
             if (currentId == null)
             {
