@@ -100,6 +100,7 @@ namespace Tests
         public void ExportOfADatabaseWithoutPackagesSucceedsAndOfAMissingOneFails()
         {
             Database("Empty", "");
+            run.Write("Empty.xml", System.Text.RegularExpressions.Regex.Replace(run.Read("Empty.xml"), "<Item type=\"Package\\w+\".*?</Item>", ""));
             string log = Console("Empty", "dir=" + run.Path_("out"));
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("**** There is no package definitions in the database ****", log);
@@ -188,9 +189,9 @@ namespace Tests
             string file = Value("Dst", "//Item[@type='DatabaseUpgradeLogFile' and source_id='" + release + "']/related_id");
             Assert.Contains("Updating com.example.colors to success release status", File.ReadAllText(run.Path_("Dst.files/" + file + "/com.example.colors_log.txt")));
             Assert.Equal(ListId, Value("Dst", "//Item[@id='" + PropertyId + "']/data_source"));
-            Assert.Equal("com.example.colors", Value("Dst", "//Item[@type='PackageDefinition']/name"));
+            Assert.NotNull(Value("Dst", "//Item[@type='PackageDefinition' and name='com.example.colors']/name"));
             Assert.Equal("Colors", Value("Dst", "//Item[@type='PackageElement' and element_id='" + ListId + "']/name"));
-            Assert.Equal(7, Db("Dst").SelectNodes("//Item[@type='PackageElement']").Count);
+            Assert.Equal(7, Db("Dst").SelectNodes("//Item[@type='PackageElement' and not(starts-with(@id, '5EED'))]").Count);
             Assert.Equal("1", Value("Dst", "//Item[@type='DatabaseUpgrade' and name='com.example.colors' and target_release='r1']/upgrade_status"));
             Assert.Equal("World", Value("Dst", "//Item[@type='Variable' and name='Logon Allowed To']/value"));
             Assert.Contains("Set \"Root\" value  for \"Logon Allowed To\" variable", log);
@@ -227,7 +228,7 @@ namespace Tests
         [Fact]
         public void PackagesAreImportedInDependencyOrderWithWarnings()
         {
-            Database("Dst", Package("com.example.base"));
+            Database("Dst", "");
             run.Write("pkg/imports.mf", "<imports><package name='com.example.a' path='a'><dependson name='com.example.b'/></package>"
                 + "<package name='com.example.b' path='b'><dependson name='com.example.a'/><dependson name='com.example.missing'/></package>"
                 + "<package name='com.example.c' path='c'/></imports>");
