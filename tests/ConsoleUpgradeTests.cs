@@ -297,6 +297,23 @@ namespace Tests
         }
     
         [Fact]
+        public void TheTranslatedLabelOfARelatedIdPropertyIsWrittenBySqlAndAnUntaggedOneIsSkipped()
+        {
+            Database("Dst", "");
+            run.Write("pkg/imports.mf", "<imports><package name='com.example.kits' path='kits'/></imports>");
+            run.Write("pkg/kits/ItemType/Kit.xml", "<AML><Item type='ItemType' id='" + Id("K1") + "' action='add'><name>Kit</name><Relationships>"
+                + "<Item type='Property' id='" + Id("K2") + "' action='add'><name>related_id</name><data_type>item</data_type></Item></Relationships></Item></AML>");
+            run.Write("pkg/kits/Property/related_id.xml", "<AML><Item type='Property' action='edit' where=\"[Property].id='" + Id("K2") + "'\" context_action='lpimport'>"
+                + "<label xml:lang='de'>Teil's</label><label>Part</label></Item></AML>");
+
+            Import("Dst");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal("Teil's", Value("Dst", "//Item[@id='" + Id("K2") + "']/label_de"));
+            Assert.Null(Value("Dst", "//Item[@id='" + Id("K2") + "']/label"));
+        }
+
+        [Fact]
         public void TheCorePackagesUpgradeItemsThatExistAreAppliedBeforeAnyPackage()
         {
             Database("Dst", "");

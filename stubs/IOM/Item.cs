@@ -98,10 +98,10 @@ namespace Aras.IOM
             return Item.From(this, connection.Send(aml));
         }
 
-        /// <summary>The stand-in server has no SQL engine.</summary>
+        /// <summary>The stand-in server has no SQL engine; it carries out only the UPDATE of one item by id.</summary>
         public Item applySQL(string sql)
         {
-            return Item.From(this, connection.Send("<Item type='SQL' action='applySQL'/>"));
+            return Item.From(this, connection.Send("<Item type='SQL' action='applySQL'>" + System.Security.SecurityElement.Escape(sql) + "</Item>"));
         }
 
         public Item getItemInDom(XmlDocument dom)

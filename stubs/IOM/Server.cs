@@ -1,7 +1,8 @@
 // STAND-IN: not the PLM server. It answers the AML that 001/ and 003/ send, in process, on a
 // database that is one XML file: the server URL names a folder, database D is D.xml there, a flat
 // <AML> of every item (relationships are items with source_id). The file is read at login and
-// written after every change. User names and passwords are not checked.
+// written after every change. User names and passwords are not checked. There is no SQL engine:
+// applySQL carries out only the UPDATE of one item's columns by id.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +28,11 @@ namespace Aras.IOM
     {
         private const string Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         private static readonly Regex WhereTerm = new Regex(@"^\s*(?:\[[^\]]+\]\.)?\[?(\w+)\]?\s*=\s*'([^']*)'\s*$");
+
+        // UPDATE innovator.<TABLE> SET [col] = N'value'[, ...] WHERE id='...', with T-SQL quoting.
+        private const string Assignment = @"\[((?:[^\]]|\]\])+)\]\s*=\s*N'((?:[^']|'')*)'";
+        private static readonly Regex SqlUpdate = new Regex(@"^\s*UPDATE\s+innovator\.(\w+)\s+SET\s+(" + Assignment + @"(?:\s*,\s*" + Assignment
+            + @")*)\s+WHERE\s+id\s*=\s*'((?:[^']|'')*)'\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private readonly string path;
         private readonly XmlDocument db = new XmlDocument();
@@ -105,6 +111,9 @@ namespace Aras.IOM
                         SetProperty(i, "locked_by_id", req.GetAttribute("action") == "lock" ? "30B991F927274FA3829655F50C99472E" : "");
                         return Output(i, null);
                     }).ToList();
+                case "applySQL":
+                    ApplySql(req.InnerText);
+                    return new List<XmlElement>();
                 default:
                     throw new Fault("1", "Action '" + req.GetAttribute("action") + "' is not supported by the stand-in server");
             }
@@ -356,6 +365,24 @@ namespace Aras.IOM
                     .Where(v => !string.IsNullOrEmpty(v)));
             }
             return keyed.Length > 0 ? keyed : Property(item, "name") ?? Property(item, "keyed_name") ?? item.GetAttribute("id");
+        }
+
+        /// <summary>Sets the columns on the item of that id whose type is the table.</summary>
+        private void ApplySql(string sql)
+        {
+            Match update = SqlUpdate.Match(sql);
+            if (!update.Success)
+                throw new Fault("1", "The stand-in server carries out only UPDATE innovator.<TABLE> SET [column] = N'value', ... WHERE id='...'", sql);
+            XmlElement item = ById(update.Groups[update.Groups.Count - 1].Value.Replace("''", "'"));
+            if (item == null || item.GetAttribute("type").Replace(' ', '_').ToUpperInvariant() != update.Groups[1].Value.ToUpperInvariant())
+                return;
+            foreach (Match set in new Regex(Assignment).Matches(update.Groups[2].Value))
+            {
+                string column = set.Groups[1].Value.Replace("]]", "]");
+                if (!Regex.IsMatch(column, @"^[A-Za-z_]\w*$"))
+                    throw new Fault("1", "Invalid column name '" + column + "'", sql);
+                SetProperty(item, column, set.Groups[2].Value.Replace("''", "'"));
+            }
         }
 
         private void Delete(XmlElement item)
