@@ -30,8 +30,8 @@ namespace Aras.IOM
         private static readonly Regex WhereTerm = new Regex(@"^\s*(?:\[[^\]]+\]\.)?\[?(\w+)\]?\s*=\s*'([^']*)'\s*$");
 
         // UPDATE innovator.<TABLE> SET [col] = N'value'[, ...] WHERE id='...', with T-SQL quoting.
-        private const string Assignment = @"\[((?:[^\]]|\]\])+)\]\s*=\s*N'((?:[^']|'')*)'";
-        private static readonly Regex SqlUpdate = new Regex(@"^\s*UPDATE\s+innovator\.(\w+)\s+SET\s+(" + Assignment + @"(?:\s*,\s*" + Assignment
+        private static readonly Regex SqlAssignment = new Regex(@"\[((?:[^\]]|\]\])+)\]\s*=\s*N'((?:[^']|'')*)'");
+        private static readonly Regex SqlUpdate = new Regex(@"^\s*UPDATE\s+innovator\.(\w+)\s+SET\s+(" + SqlAssignment + @"(?:\s*,\s*" + SqlAssignment
             + @")*)\s+WHERE\s+id\s*=\s*'((?:[^']|'')*)'\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private readonly string path;
@@ -376,7 +376,7 @@ namespace Aras.IOM
             XmlElement item = ById(update.Groups[update.Groups.Count - 1].Value.Replace("''", "'"));
             if (item == null || item.GetAttribute("type").Replace(' ', '_').ToUpperInvariant() != update.Groups[1].Value.ToUpperInvariant())
                 return;
-            foreach (Match set in new Regex(Assignment).Matches(update.Groups[2].Value))
+            foreach (Match set in SqlAssignment.Matches(update.Groups[2].Value))
             {
                 string column = set.Groups[1].Value.Replace("]]", "]");
                 if (!Regex.IsMatch(column, @"^[A-Za-z_]\w*$"))
