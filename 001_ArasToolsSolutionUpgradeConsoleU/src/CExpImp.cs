@@ -374,8 +374,8 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 			catch (Exception e)
 			{
 				// The original message is kept as the prefix and the exception is chained as the
-				// inner exception.
-				throw new Exception(e.Message + "Unable to detemine path to " + packageName + ".", e);
+				// inner exception, as a CItemException so the import's handlers record the failure.
+				throw new CItemException(-1, e.StackTrace, e.Message + "Unable to detemine path to " + packageName + ".", e);
 			}
 		}
 
