@@ -29,8 +29,10 @@ namespace Tests
         [Fact]
         public void ExportWritesItemsByPackageWithAValuePerLanguage()
         {
+            run.Sql("UPDATE PROPERTY SET DATA_TYPE = 'ml_string' WHERE ID = 'P4'; ALTER TABLE METHOD ADD NAME_EN TEXT; ALTER TABLE METHOD ADD NAME_DE TEXT;"
+                + "INSERT INTO METHOD VALUES ('M1', 'M', 'Run', 1, 'Run', 'Run', 'Laufen'); INSERT INTO PACKAGEELEMENT VALUES ('PE2', 'PG1', 'M', 'Method', 'Run')");
             string log = Tool("-export", "<languages list='en, de'/><itemtype name='Part'><properties list='name, description'/>"
-                + "<where>is_current = 1</where></itemtype><packages list='com.example.fasteners'/>");
+                + "<where>is_current = 1</where></itemtype><itemtype name='Method'/><packages list='com.example.fasteners'/>");
 
             Assert.Contains("Export completed successfully.", log);
             Assert.Equal("<export><Item keyed_name=\"P-100\" config_id=\"A\"><property __name=\"name\" de=\"Bolzen\" en=\"Bolt\" />"
@@ -40,6 +42,8 @@ namespace Tests
             Assert.Contains("config_id=\"B\"", package);
             Assert.Contains("en=\"Nut\"", package);
             Assert.DoesNotContain("Nut (old)", package);
+            Assert.DoesNotContain("Laufen", package);
+            Assert.DoesNotContain("Nut", run.Read("data/com.example.fasteners/Method.xml"));
         }
 
         [Fact]
@@ -95,8 +99,8 @@ namespace Tests
         public void ImportReadsSpreadsheetRowsOfOneItemTogether()
         {
             run.Write("data/Part.xml", string.Format(Sheet, Row("keyed_name", "config_id", "__name", "en", "de")
-                + Row("P-100", "A", "name", "Screw", "Schraube") + Row("P-100", "A", "description", "A screw", "")
-                + Row("P-200", "B", "name", "Nut", "Mutter")));
+                + Row("P-100", "A", "name", "Screw", "Schraube") + Row("P-100", "A", "description", "A screw")
+                + Row("P-200", "B", "description", "A hex nut") + Row("P-200", "B", "name", "Nut", "Mutter")));
 
             string log = Tool("-import", "<languages list='en,de'/><itemtype name='Part'><properties list='name, description'/></itemtype>");
 

@@ -296,9 +296,10 @@ namespace Aras.Tools.I18N.ExpImpMLData
 			// InstanceData is used as the table name, and the configured where-condition is
 			// appended after it.
 			SqlCommand com = new SqlCommand(String.Format(query, s, it.InstanceData, (string)whereConditionsForIt[it.Name]), connection);
+			SqlDataReader dr = null;
 			try
 			{
-				SqlDataReader dr = com.ExecuteReader();
+				dr = com.ExecuteReader();
 
 				while (dr.Read())
 				{
@@ -313,6 +314,8 @@ namespace Aras.Tools.I18N.ExpImpMLData
 			}
 			catch (SqlException e)
 			{
+				if (dr != null)
+					dr.Close();
 				// On a query error, the items read so far are still returned.
 				LogException("Failed to export items of the '{0}' itemtype: {1} {2}", it.Name, e.Message, e.StackTrace);
 			}
@@ -323,10 +326,11 @@ namespace Aras.Tools.I18N.ExpImpMLData
 		public void Export()
 		{
 			Log("Export started...");
+			SqlConnection conn = null;
 			try
 			{
 				Log("Connect to database {0}", Environment.DBConnectionString);
-				SqlConnection conn = new SqlConnection(Environment.DBConnectionString);
+				conn = new SqlConnection(Environment.DBConnectionString);
 				conn.Open();
 
 				// check database for my 'LANGUAGE' id
@@ -421,6 +425,14 @@ namespace Aras.Tools.I18N.ExpImpMLData
 						{
 							LogException("Failed to save output file: {0}. {1}", output, e.Message);
 						}
+						catch (IOException e)
+						{
+							LogException("Failed to save output file: {0}. {1}", output, e.Message);
+						}
+						// The document is emptied, so the next item type's file holds only its own
+						// items.
+						package.root.RemoveAll();
+						package.doc.RemoveAll();
 					}
 
 					// form data for remaining items
@@ -448,13 +460,18 @@ namespace Aras.Tools.I18N.ExpImpMLData
 					
 				}
 
-				// The connection is closed only on this path. An exception skips this line.
+				// The connection is also closed in finally, on an early return or an exception.
 				conn.Close();
 				Log("Export completed successfully.");
 			}
 			catch (Exception e)
 			{
 				LogException("Export failed: " + e.Message + "\n" + e.StackTrace);
+			}
+			finally
+			{
+				if (conn != null)
+					conn.Close();
 			}
 		}
 
@@ -475,9 +492,10 @@ namespace Aras.Tools.I18N.ExpImpMLData
 
 			SqlCommand com = new SqlCommand(String.Format(query, it.InstanceData), connection);
 			com.Parameters.AddWithValue("@package", package);
+			SqlDataReader dr = null;
 			try
 			{
-				SqlDataReader dr = com.ExecuteReader();
+				dr = com.ExecuteReader();
 
 				while (dr.Read())
 				{
@@ -490,6 +508,8 @@ namespace Aras.Tools.I18N.ExpImpMLData
 			}
 			catch (SqlException e)
 			{
+				if (dr != null)
+					dr.Close();
 				LogException("Failed to export items of the '{0}' itemtype of '{3}' package: {1} {2}", it.Name, e.Message, e.StackTrace, package);
 			}
 

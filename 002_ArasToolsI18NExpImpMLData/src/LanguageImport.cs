@@ -78,6 +78,7 @@ namespace Aras.Tools.I18N.ExpImpMLData
         public void Import()
         {
             Log("Import started...");
+            SqlConnection connection = null;
             try
             {
                 //check input directory
@@ -90,7 +91,7 @@ namespace Aras.Tools.I18N.ExpImpMLData
 
                 //connect to SQL server
                 Log("Connect to database {0}", Environment.DatabaseName);
-                SqlConnection connection = new SqlConnection(Environment.DBConnectionString);
+                connection = new SqlConnection(Environment.DBConnectionString);
                 connection.Open();
 
                 //load multilingual information
@@ -189,7 +190,8 @@ namespace Aras.Tools.I18N.ExpImpMLData
                             for (int j = attributeStart; j < propNums; j++)
                             {
                                 XmlAttribute attr = newInputDoc.CreateAttribute("", attributeNames[j - attributeStart], "");
-                                attr.Value = rowCells[j].InnerText;
+                                // A spreadsheet omits empty cells at the end of a row; they read as empty.
+                                attr.Value = j < rowCells.Count ? rowCells[j].InnerText : "";
                                 child.Attributes.Append(attr);
                             }
 
@@ -212,7 +214,7 @@ namespace Aras.Tools.I18N.ExpImpMLData
                                 for (int j = attributeStart; j < propNums; j++)
                                 {
                                     XmlAttribute attr = newInputDoc.CreateAttribute("", attributeNames[j - attributeStart], "");
-                                    attr.Value = rowCells[j].InnerText;
+                                    attr.Value = j < rowCells.Count ? rowCells[j].InnerText : "";
                                     child.Attributes.Append(attr);
                                 }
                                 itemNode.AppendChild(child);
@@ -321,6 +323,11 @@ namespace Aras.Tools.I18N.ExpImpMLData
             catch (Exception ex)
             {
                 LogException("Import failed: {0} {1}.",  ex.Message, ex.StackTrace);
+            }
+            finally
+            {
+                if (connection != null)
+                    connection.Close();
             }
         }
 

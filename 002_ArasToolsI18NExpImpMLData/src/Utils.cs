@@ -104,11 +104,13 @@ namespace Aras.Tools.I18N.ExpImpMLData
 				dr.Close();
 
 			}
-			catch (SqlException)
+			catch (SqlException e)
 			{
+				// A failed column query is not taken as proof that the columns exist.
+				LogException(e.Message);
+				return false;
 			}
 
-			// True is also returned when a column query throws an SqlException.
 			return true;
 		}
 
