@@ -229,18 +229,24 @@ namespace Tests
         public void PackagesAreImportedInDependencyOrderWithWarnings()
         {
             Database("Dst", "");
-            run.Write("pkg/imports.mf", "<imports><package name='com.example.a' path='a'><dependson name='com.example.b'/></package>"
+            run.Write("pkg/imports.mf", "<imports><package name='com.example.a' path='a'><dependson name='com.example.b'>"
+                + "<referenced_element id='5EED0000000000000000000000000004' type='ItemType' descr='Lists &amp; Values'/></dependson></package>"
                 + "<package name='com.example.b' path='b'><dependson name='com.example.a'/><dependson name='com.example.missing'/></package>"
-                + "<package name='com.example.c' path='c'/></imports>");
-            foreach (string p in new[] { "a", "b", "c" })
+                + "<package name='com.example.c' path='c'/><package name='com.example.x' path='x'><dependson name='com.example.y'/></package>"
+                + "<package name='com.example.y' path='y'><dependson name='com.example.x'/></package><package name='com.example.z' path='z'><dependson name='com.example.x'/></package></imports>");
+            foreach (string p in new[] { "a", "b", "c", "x", "y", "z" })
                 run.Write("pkg/" + p + "/List/" + p + ".xml", "<AML><Item type='List' id='" + Id("L" + p) + "' action='add'><name>" + p + "</name></Item></AML>");
 
+            Import("Dst");
             string log = Import("Dst");
 
             Assert.Contains("There is a circular dependency on package 'com.example.a'", log);
             Assert.Contains("depends on the package 'com.example.missing' that neither imported in this session nor exists in the database", log);
             int a = log.IndexOf("Import   com.example.a"), b = log.IndexOf("Import   com.example.b"), c = log.IndexOf("Import   com.example.c");
             Assert.True(c < b && b < a, log);
+            Assert.Contains("There is a circular dependency on package 'com.example.x'", log);
+            Assert.Equal("Lists & Values", Value("Dst", "//Item[@type='PackageReferencedElement' and element_id='5EED0000000000000000000000000004']/element_description"));
+            Assert.Equal(1, Db("Dst").SelectNodes("//Item[@type='PackageReferencedElement']").Count);
             Assert.NotNull(Value("Dst", "//Item[@type='PackageDependsOn' and name='com.example.a' and source_id=//Item[@type='PackageDefinition' and name='com.example.b']/@id]/name"));
         }
 
@@ -262,10 +268,12 @@ namespace Tests
         [Fact]
         public void AReferenceToAnItemLaterInThePackageIsResolvedAtTheEnd()
         {
-            string types = Item("ItemType", "T1", "<name>Part</name>") + Item("ItemType", "T2", "<name>Maker</name>") + Item("ItemType", "T3", "<name>Part Maker</name>");
+            string types = Item("ItemType", "T1", "<name>Part</name>") + Item("ItemType", "T2", "<name>Maker</name>") + Item("ItemType", "T3", "<name>Part Maker</name>") + Item("Part", "P9", "<name>Nut</name>");
             run.Write("pkg/imports.mf", "<imports><package name='com.example.parts' path='parts'/></imports>");
             run.Write("pkg/parts/Part/Bolt.xml", "<AML><Item type='Part' id='" + Id("P1") + "' action='add'><name>Bolt</name><Relationships>"
                 + "<Item type='Part Maker' id='" + Id("P2") + "' action='add'><related_id type='Maker'>" + Id("M1") + "</related_id></Item></Relationships></Item>"
+                + "<Item type='Part' where=\"[Part].name='Nut'\" action='edit'><Relationships>"
+                + "<Item type='Part Maker' id='" + Id("P3") + "' action='add'><related_id type='Maker'>" + Id("M1") + "</related_id></Item></Relationships></Item>"
                 + "<Item type='Maker' id='" + Id("M1") + "' action='add'><name>Acme</name></Item></AML>");
 
             foreach (string mode in new[] { "verbose", "fastmode" })
@@ -276,6 +284,7 @@ namespace Tests
                 Assert.Equal(0, run.ExitCode);
                 Assert.Contains("DELAYED RESOLUTION: applying AML", log);
                 Assert.Equal(Id("M1"), Value("Dst", "//Item[@type='Part Maker' and source_id='" + Id("P1") + "']/related_id"));
+                Assert.Equal(Id("M1"), Value("Dst", "//Item[@type='Part Maker' and source_id='" + Id("P9") + "']/related_id"));
             }
         }
 
@@ -302,7 +311,9 @@ namespace Tests
             Database("Dst", "");
             run.Write("pkg/imports.mf", "<imports><package name='com.example.kits' path='kits'/></imports>");
             run.Write("pkg/kits/ItemType/Kit.xml", "<AML><Item type='ItemType' id='" + Id("K1") + "' action='add'><name>Kit</name><Relationships>"
-                + "<Item type='Property' id='" + Id("K2") + "' action='add'><name>related_id</name><data_type>item</data_type></Item></Relationships></Item></AML>");
+                + "<Item type='Property' id='" + Id("K2") + "' action='add'><name>related_id</name><data_type>item</data_type></Item>"
+                + "<Item type='Property' id='" + Id("K3") + "' action='add'><name>source_id</name><data_type>item</data_type></Item></Relationships></Item></AML>");
+            run.Write("pkg/kits/Property/source_id.xml", "<AML><Item type='Property' action='edit' id='" + Id("K3") + "' context_action='lpimport'><label xml:lang='de'>Quelle</label></Item></AML>");
             run.Write("pkg/kits/Property/related_id.xml", "<AML><Item type='Property' action='edit' where=\"[Property].id='" + Id("K2") + "'\" context_action='lpimport'>"
                 + "<label xml:lang='de'>Teil's</label><label>Part</label></Item></AML>");
 
@@ -311,6 +322,7 @@ namespace Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Equal("Teil's", Value("Dst", "//Item[@id='" + Id("K2") + "']/label_de"));
             Assert.Null(Value("Dst", "//Item[@id='" + Id("K2") + "']/label"));
+            Assert.Equal("Quelle", Value("Dst", "//Item[@id='" + Id("K3") + "']/label_de"));
         }
 
         [Fact]

@@ -652,12 +652,11 @@ namespace Aras.Tools.SolutionUpgrade
 
         /// <summary>
         /// Removes direct relationships whose type and id are listed among the package's own
-        /// elements. The SelectNodes list is a snapshot, so removing nodes while looping over it is
-        /// allowed.
+        /// elements. The SelectNodes list is read lazily, so it is copied before nodes are removed.
         /// </summary>
         private static void RemoveSeparatelyExportedRelationships(XmlDocument xmlDoc, Dictionary<string, HashSet<string>> packageElementIdsByElementType)
         {
-            foreach (XmlElement relationshipsItem in xmlDoc.SelectNodes("//Result/Item/Relationships/Item"))
+            foreach (XmlElement relationshipsItem in xmlDoc.SelectNodes("//Result/Item/Relationships/Item").Cast<XmlElement>().ToList())
             {
                 string itemType = relationshipsItem.GetAttribute("type");
                 string itemId = relationshipsItem.GetAttribute("id");

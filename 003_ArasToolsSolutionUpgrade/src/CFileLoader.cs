@@ -37,7 +37,7 @@ namespace Aras.Tools.SolutionUpgrade
                 "<source_id>" + strIdOfItem + "</source_id>" +
                 "<related_id>" +
                 "<Item type='File' id='" + reqHelper.Inn.getNewID() + "' action='add'>" +
-                "<filename>" + strFileName + "</filename>" + "</Item></related_id></Item>";
+                "<filename>" + System.Security.SecurityElement.Escape(strFileName) + "</filename>" + "</Item></related_id></Item>";
 
             Item item2Add = reqHelper.Inn.newItem();
             item2Add.loadAML(strAml);

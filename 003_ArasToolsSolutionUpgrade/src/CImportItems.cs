@@ -52,9 +52,9 @@ namespace Aras.Tools.SolutionUpgrade
                 // may lack @id and @where, because ProcessVersionableItem gives them a where
                 // clause or an add action.
                 if (isVersionable)
-                    nodesWithoutId = itemInXml.SelectNodes($"//Item[(@action='add' or action='edit') and not(@id) and not(@where) and not(source_id/text()='{root_id}')]");
+                    nodesWithoutId = itemInXml.SelectNodes($"//Item[(@action='add' or @action='edit') and not(@id) and not(@where) and not(source_id/text()='{root_id}')]");
                 else
-                    nodesWithoutId = itemInXml.SelectNodes("//Item[(@action='add' or action='edit') and not(@id) and not(@where)]");
+                    nodesWithoutId = itemInXml.SelectNodes("//Item[(@action='add' or @action='edit') and not(@id) and not(@where)]");
 
                 if (nodesWithoutId.Count > 0)
                     throw new CItemException(-1, ResourceManager.ResourceManagerInstance.GetMessage("ItemsMustHaveIdOrWhereSet"), ResourceManager.ResourceManagerInstance.GetMessage("ErrorEmptyIdOrWhere"));
@@ -143,7 +143,8 @@ namespace Aras.Tools.SolutionUpgrade
                     rootItemElem.RemoveAttribute("context_action");
 
                     string[] requiredProperties = new[] { "id", "keyed_name" };
-                    Item newProperty = this.GetPropertyItemWithRequiredProps(idstr, requiredProperties);
+                    // A root addressed by id is looked up with a where clause on that id.
+                    Item newProperty = this.GetPropertyItemWithRequiredProps(string.IsNullOrEmpty(root_id) ? idstr : $"[Property].id='{root_id}'", requiredProperties);
                     var keyedName = newProperty.getProperty("keyed_name");
                     // Now we support only "source_id" & "related_id" properties exportings
                     if (string.Equals("source_id", keyedName, StringComparison.Ordinal) || string.Equals("related_id", keyedName, StringComparison.Ordinal))

@@ -166,7 +166,7 @@ namespace Aras.Tools.SolutionUpgrade
             }
             else if (item.HasAttribute("where"))
             {
-                aml += " where=\"" + item.GetAttribute("where") + "\"/>";
+                aml += " where=\"" + SecurityElementEscape(item.GetAttribute("where")) + "\"/>";
             }
             else
             {

@@ -361,10 +361,11 @@ namespace Aras.Tools.SolutionUpgrade
                             + "<name>{0}</name><source_id>{1}</source_id></Item>"
                                     , dpkg, strIdSol);
                     depOnDoc = itemHelper.applyAML(aml);
+                } else {
+                    throw;
                 }
             }
 
-            // Returns an empty id when the get failed with a fault other than not-found.
             if (depOnDoc==null) return "";
             return depOnDoc.SelectSingleNode("//Item[@type='PackageDependsOn']").Attributes["id"].Value;
         }
@@ -388,11 +389,11 @@ namespace Aras.Tools.SolutionUpgrade
                                             , relm.typeName, relm.idName, strSolName));
                     continue;
                 }
-                // The lookup is by id, yet the add stores the value as element_id; only a
-                // not-found fault leads to an add.
+                // The lookup is by element_id within the dependency; only a not-found fault leads
+                // to an add.
                 aml = String.Format("<Item type='PackageReferencedElement' action='get' select='id'>"
-                                     + "<id>{0}</id></Item>"
-                              ,relm.idName);
+                                     + "<element_id>{0}</element_id><source_id>{1}</source_id></Item>"
+                              ,relm.idName, dep_id);
                 try{
                     XmlDocument resDoc=itemHelper.applyAML(aml);
                 }
@@ -403,7 +404,7 @@ namespace Aras.Tools.SolutionUpgrade
                         aml = String.Format("<Item type='PackageReferencedElement' action='add' doGetItem='0'>"
                                         + "<element_id>{0}</element_id><element_type>{1}</element_type><element_description>{2}</element_description>"
                                         + "<source_id>{3}</source_id></Item>"
-                                      , relm.idName, relm.typeName, relm.keyedName, dep_id);
+                                      , relm.idName, relm.typeName, System.Security.SecurityElement.Escape(relm.keyedName), dep_id);
                         itemHelper.applyAML(aml);
                     } else {
                         throw ex;

@@ -107,7 +107,7 @@ namespace Aras.Tools.SolutionUpgrade
                 string sql = "<Item type='" + ownerOfRelationships.Attributes["type"].Value + "'";
                 if (ownerOfRelationships.Attributes["id"] == null && ownerOfRelationships.Attributes["where"] != null)
                 {
-                    sql += " where='" + ownerOfRelationships.Attributes["where"].Value + "'";
+                    sql += " where='" + System.Security.SecurityElement.Escape(ownerOfRelationships.Attributes["where"].Value) + "'";
                 }
                 else
                 {
@@ -154,7 +154,7 @@ namespace Aras.Tools.SolutionUpgrade
                         if (foreignPropNd.SelectSingleNode("Item") == null)
                         {
                             string keyedName = foreignPropNd.Attributes.GetNamedItem("keyed_name") != null
-                                ? string.Format("keyed_name='{0}'", foreignPropNd.Attributes["keyed_name"].Value)
+                                ? string.Format("keyed_name='{0}'", System.Security.SecurityElement.Escape(foreignPropNd.Attributes["keyed_name"].Value))
                                 : string.Empty;
                             string datatypeItem = dataType.Contains("list")
                                                       ? "List"

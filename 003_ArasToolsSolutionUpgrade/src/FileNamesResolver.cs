@@ -186,8 +186,8 @@ namespace Aras.Tools.SolutionUpgrade
             // For relative paths, join the resolved segments with directory separator
             if (!isAbsolute)
             {
-                // In relative mode the result is rebuilt from the resolved segments only, so a
-                // ".." that popped past the first segment is silently lost from the output.
+                // In relative mode the result is rebuilt from the resolved segments only; a ".."
+                // that goes above the base directory is kept as a leading segment.
                 finalPath = string.Join(Path.DirectorySeparatorChar.ToString(), resolvedSegments);
             }
 
@@ -207,12 +207,15 @@ namespace Aras.Tools.SolutionUpgrade
             if (segment == ".")
                 return true;
 
-            // Removes the last resolved name and moves the lookup directory up one level. It fails
-            // only when the directory cannot go above the filesystem root.
+            // Removes the last resolved name, or keeps the ".." when there is none to remove, and
+            // moves the lookup directory up one level. It fails only when the directory cannot go
+            // above the filesystem root.
             if (segment == "..")
             {
-                if (resolvedSegments.Count > 0)
+                if (resolvedSegments.Count > 0 && resolvedSegments[resolvedSegments.Count - 1] != "..")
                     resolvedSegments.RemoveAt(resolvedSegments.Count - 1);
+                else
+                    resolvedSegments.Add(segment);
                 currentPath = Path.GetDirectoryName(currentPath);
                 return !string.IsNullOrEmpty(currentPath);
             }

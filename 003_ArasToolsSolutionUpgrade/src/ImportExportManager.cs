@@ -620,6 +620,9 @@ namespace Aras.Tools.SolutionUpgrade
                             itemXml.LoadXml("<AML>" + itemElement.OuterXml + "</AML>");
 
                             dependenciesTracker?.AddItem(itemXml, loadedFileInfo.FullName, Path.GetFileNameWithoutExtension(loadedFileInfo.Name));
+                            // Without the tracker the items keep the order they are read in.
+                            if (dependenciesTracker == null)
+                                result.Append(itemElement.OuterXml);
                         }
                     }
                 }
@@ -630,10 +633,8 @@ namespace Aras.Tools.SolutionUpgrade
                      ex.Message + ResourceManager.ResourceManagerInstance.GetMessage("UnableToLoadFileName", currentFilePath), ex);
             }
 
-            // The dependency tracker is dereferenced without a check, so this path requires
-            // UseItemDependencyResolution to be true; otherwise a NullReferenceException is thrown
-            // here.
-            foreach (XmlNode item in dependenciesTracker.SortItemsByDependencyOrder(logWriter).SelectMany(i => i.Aml.SelectNodes("AML/Item").Cast<XmlNode>()))
+            // With UseItemDependencyResolution the tracker gives the items in dependency order.
+            foreach (XmlNode item in dependenciesTracker?.SortItemsByDependencyOrder(logWriter).SelectMany(i => i.Aml.SelectNodes("AML/Item").Cast<XmlNode>()) ?? Enumerable.Empty<XmlNode>())
             {
                 result.Append(item.OuterXml);
             }

@@ -13,6 +13,8 @@ namespace Aras.Tools.SolutionUpgrade
     public class ManifestFile
     {
         private XmlDocument _doc;
+        // Packages whose dependencies are being placed; meeting one of them again is a cycle.
+        private Hashtable _pkgsInProgress = new Hashtable();
 
         /// <summary>
         /// Starts a manifest with an empty imports root.
@@ -261,7 +263,7 @@ namespace Aras.Tools.SolutionUpgrade
 
         /// <summary>
         /// Depth-first placement of pkg and its dependencies ahead of starting_pkg. Reaching
-        /// starting_pkg again means there is a cycle.
+        /// starting_pkg, or a package still being placed, again means there is a cycle.
         /// </summary>
         private void MoveToOrderedList(string starting_pkg, string pkg, Hashtable ipkgs, ArrayList result, XmlDocument db_packages, IList warnings)
         {
@@ -281,12 +283,19 @@ namespace Aras.Tools.SolutionUpgrade
 
             if (ipkgs.Contains(pkg))
             {
+                if (_pkgsInProgress.Contains(pkg))
+                {
+                    warnings.Add(String.Format("There is a circular dependency on package '{0}'", pkg));
+                    return;
+                }
+                _pkgsInProgress.Add(pkg, pkg);
                 //check whether the package has its dependancies
                 XmlNodeList dnodes = GetPackageNode(pkg).SelectNodes("dependson");
                 foreach (XmlNode n in dnodes)
                 {
                     MoveToOrderedList(starting_pkg, n.Attributes["name"].Value, ipkgs, result, db_packages, warnings);
                 }
+                _pkgsInProgress.Remove(pkg);
 
                 result.Add(pkg);
             }
