@@ -275,7 +275,7 @@ namespace Aras.Tools.SolutionUpgrade
             }
 
             //check that there is no circular dependencies (valid scenario anyway)
-            if (pkg == starting_pkg)
+            if (pkg == starting_pkg || _pkgsInProgress.Contains(pkg))
             {
                 warnings.Add(String.Format("There is a circular dependency on package '{0}'", pkg));
                 return;
@@ -283,11 +283,6 @@ namespace Aras.Tools.SolutionUpgrade
 
             if (ipkgs.Contains(pkg))
             {
-                if (_pkgsInProgress.Contains(pkg))
-                {
-                    warnings.Add(String.Format("There is a circular dependency on package '{0}'", pkg));
-                    return;
-                }
                 _pkgsInProgress.Add(pkg, pkg);
                 //check whether the package has its dependancies
                 XmlNodeList dnodes = GetPackageNode(pkg).SelectNodes("dependson");
