@@ -5,11 +5,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>ConsoleUpgrade.exe (001/) on copies of the seed database of stubs/IOM.</summary>
+    /// <summary>ConsoleUpgrade.exe on copies of the seed database of stubs/IOM.</summary>
     public class ConsoleUpgradeTests
     {
         private readonly Run run = new Run();
-        private static readonly string Exe = Run.Exe("001_ArasToolsSolutionUpgradeConsoleU", "ConsoleUpgrade.exe");
+        private static readonly string Exe = Run.Exe("Aras.Tools.SolutionUpgrade.ConsoleUpgrade", "ConsoleUpgrade.exe");
 
         private static string Id(string name)
         {

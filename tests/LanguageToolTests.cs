@@ -3,11 +3,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>LanguageTool.exe (002/) on a SQLite database made from stubs/SqlServer/seed.sql.</summary>
+    /// <summary>LanguageTool.exe on a SQLite database made from stubs/SqlServer/seed.sql.</summary>
     public class LanguageToolTests
     {
         private readonly Run run = new Run();
-        private static readonly string Exe = Run.Exe("002_ArasToolsI18NExpImpMLData", "LanguageTool.exe");
+        private static readonly string Exe = Run.Exe("Aras.Tools.I18N.ExpImpMLData", "LanguageTool.exe");
 
         public LanguageToolTests()
         {

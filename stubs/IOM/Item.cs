@@ -1,5 +1,5 @@
 // STAND-IN: not the IOM client library. Innovator, Item and HttpServerConnection with only the
-// members that 001/ and 003/ call; requests go to the in-process stand-in server of Server.cs.
+// members that the console and its library call; requests go to the in-process stand-in server of Server.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;

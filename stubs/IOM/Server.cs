@@ -1,4 +1,4 @@
-// STAND-IN: not the PLM server. It answers the AML that 001/ and 003/ send, in process, on a
+// STAND-IN: not the PLM server. It answers the AML that the console and its library send, in process, on a
 // database that is one XML file: the server URL names a folder, database D is D.xml there, a flat
 // <AML> of every item (relationships are items with source_id). The file is read at login and
 // written after every change. User names and passwords are not checked. There is no SQL engine:

@@ -1,5 +1,5 @@
 // STAND-IN: not SQL Server's client library. It defines the System.Data.SqlClient members that
-// LanguageTool (002/) calls and hands them on to SQLite through Mono.Data.Sqlite. The connection
+// LanguageTool calls and hands them on to SQLite through Mono.Data.Sqlite. The connection
 // string's "server" names a folder and "database" the file <database>.db in it; uid and pwd are
 // not checked. What SQL Server has and SQLite lacks is made up here: the sysobjects and syscolumns
 // catalogs, and the nested join form "A JOIN B JOIN C ON c1 ON c2".
