@@ -58,10 +58,10 @@ namespace Aras.Tools.I18N.ExpImpMLData
             itForImport = new Hashtable();
             // Property lists are lower-cased, and an empty or missing list means all properties of
             // that item type are imported.
-            foreach (XmlElement itNode3 in config.SelectNodes("itemtype"))
+            foreach (XmlElement itNode in config.SelectNodes("itemtype"))
             {
-                string itName = itNode3.GetAttribute("name");
-                XmlElement itProps = (XmlElement)itNode3.SelectSingleNode("properties");
+                string itName = itNode.GetAttribute("name");
+                XmlElement itProps = (XmlElement)itNode.SelectSingleNode("properties");
                 ArrayList mlProps = new ArrayList();
 
                 if (itProps != null)

@@ -702,9 +702,9 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 			foreach (string solution in alSolutionForRemove)
 			{
 				string pChildNodexPath = string.Format("//Item[@type='PackageDefinition'][name='{0}']", solution);
-				XmlNode xnFodeRemove = SolutionConfigXml.SelectSingleNode(pChildNodexPath);
-				XmlNode xnParent = xnFodeRemove.ParentNode;
-				xnParent.RemoveChild(xnFodeRemove);
+				XmlNode xnSolutionForRemove = SolutionConfigXml.SelectSingleNode(pChildNodexPath);
+				XmlNode xnParent = xnSolutionForRemove.ParentNode;
+				xnParent.RemoveChild(xnSolutionForRemove);
 			}
 
 		}
@@ -787,14 +787,14 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 			return 0;
 		}
 
-		private void ExportProc(string dir2Import, Hashtable hashtab, string solutionName, System.IO.StreamWriter logWriter)
+		private void ExportProc(string dir2Import, Hashtable exportElements, string solutionName, System.IO.StreamWriter logWriter)
 		{
 			logWriter.WriteLine("         ****Export  " + solutionName + "****");
 			Console.Write("\n         ****Export  " + solutionName + "****");
 
 			int index = 1;
-			int n = hashtab.Count;
-			IDictionaryEnumerator myEnumerator = hashtab.GetEnumerator();
+			int n = exportElements.Count;
+			IDictionaryEnumerator myEnumerator = exportElements.GetEnumerator();
 			reqHelper.SetFolder(dir2Import);
 
 
@@ -803,7 +803,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 			// log after all items are done.
 			Hashtable removedRef = new Hashtable();
 
-			string sTempResult= string.Empty;
+			string sProgressText= string.Empty;
 
 			if (!bVerboseMode)
 			{
@@ -812,15 +812,15 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 
 			while (myEnumerator.MoveNext())
 			{
-				ExportItem diffValue = (ExportItem)myEnumerator.Value;
+				ExportItem exportItem = (ExportItem)myEnumerator.Value;
 
-				sTempResult = "\nExporting  " + diffValue.keyedName
-								+ "    type " + diffValue.typeName + "    " + index + " of " + n;
-				logWriter.WriteLine("Exporting  id:" + diffValue.idName + "  keyed_name: " + diffValue.keyedName + " type: " + diffValue.typeName);
+				sProgressText = "\nExporting  " + exportItem.keyedName
+								+ "    type " + exportItem.typeName + "    " + index + " of " + n;
+				logWriter.WriteLine("Exporting  id:" + exportItem.idName + "  keyed_name: " + exportItem.keyedName + " type: " + exportItem.typeName);
 
 				if (bVerboseMode)
 				{
-					Console.Write(sTempResult);
+					Console.Write(sProgressText);
 				}
 				else
 				{
@@ -829,9 +829,9 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 				}
 
 
-				reqHelper.PackageItem(diffValue, solutionName, this.strLevel, removedRef);
+				reqHelper.PackageItem(exportItem, solutionName, this.strLevel, removedRef);
 
-				logWriter.WriteLine("Item id :" + diffValue.idName + "  keyed_name : " + diffValue.keyedName + "   type : " + diffValue.typeName + " successfully exported");
+				logWriter.WriteLine("Item id :" + exportItem.idName + "  keyed_name : " + exportItem.keyedName + "   type : " + exportItem.typeName + " successfully exported");
 				index++;
 			}
 			Console.Write("\ncompleted");
@@ -890,7 +890,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 			string userName = string.Empty;
 			string password = string.Empty;
 			string path2file = string.Empty;
-			bool bImpExp = false;        //import false export true
+			bool bImport = false;
 			bool bMerge = false;
 			bool fastmode = false;
 			bool verbose = false;
@@ -1024,7 +1024,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 					}
 					else if (args[i].ToUpper() == "IMPORT")
 					{
-						bImpExp = true;
+						bImport = true;
 						bInParm = true;
 					}
 					else if (args[i].ToUpper() == "MERGE")
@@ -1143,7 +1143,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 			logWriter.WriteLine("login       " + userName);
 			logWriter.WriteLine("Dir         " + path2file);
 			logWriter.WriteLine("Log file    " + strLog.ToString());
-			logWriter.WriteLine("import      " + bImpExp.ToString());
+			logWriter.WriteLine("import      " + bImport.ToString());
 			logWriter.WriteLine("Fast mode   " + fastmode.ToString());
 			logWriter.WriteLine("merge       " + bMerge.ToString());
 			logWriter.WriteLine("verbose     " + verbose.ToString());
@@ -1179,7 +1179,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 				return (1);
 			}
 
-			if (bImpExp && strRelName == string.Empty)
+			if (bImport && strRelName == string.Empty)
 			{
 				Console.Write("\nParam error : release param can\'t be empty");
 				return (1);
@@ -1197,7 +1197,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 
 
 				// The export flag is the inverse of the import switch.
-				expimp = new CExpImp(!bImpExp,
+				expimp = new CExpImp(!bImport,
 										  server,
 										  password,
 										  database,
@@ -1212,11 +1212,7 @@ namespace Aras.Tools.SolutionUpgrade.ConsoleUpgrade
 										  bVault,
 										  sQueryLevel);
 
-				int nim = 0;
-
-				nim = expimp.ProcessExpImp(logWriter);
-
-				return (nim);
+				return expimp.ProcessExpImp(logWriter);
 
 			}
 			catch (SystemException ex)

@@ -156,7 +156,7 @@ namespace Aras.Tools.SolutionUpgrade
                                         // layer of relationships below the item.
                                         if (level == null || level.Trim().Length == 0)
                                         {
-                                            level = (1).ToString(NumberFormatInfo.InvariantInfo);
+                                            level = "1";
                                         }
                                         result = GetRelationshipsRequestByLevel(itName, int.Parse(level, NumberFormatInfo.InvariantInfo), 0, action, languages);
                                         string addAttribute = string.Empty;
@@ -226,7 +226,7 @@ namespace Aras.Tools.SolutionUpgrade
                 }
 
                 _reqHelper.processIndependentRelatedItems(itemDocument);
-                XmlElement dataTypeItem = ((XmlElement)itemDocument.SelectSingleNode(SoapResultXPath + "/Item"));
+                XmlElement dataTypeItem = (XmlElement)itemDocument.SelectSingleNode(SoapResultXPath + "/Item");
                 if (dataTypeItem != null)
                 {
                     _reqHelper.ProcessPropertiesOfTypeItem(dataTypeItem);
@@ -686,7 +686,7 @@ namespace Aras.Tools.SolutionUpgrade
         {
             Item itemFromDom = helper.Inn.newItem();
             itemFromDom.dom = itemDom;
-            itemFromDom.node = ((XmlElement)itemDom.SelectSingleNode(Item.XPathResultItem));
+            itemFromDom.node = (XmlElement)itemDom.SelectSingleNode(Item.XPathResultItem);
             Item xClasses = itemFromDom.getRelationships("xClass");
             for (int i = 0; i < xClasses.getItemCount(); i++)
             {

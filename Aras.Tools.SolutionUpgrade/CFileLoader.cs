@@ -45,15 +45,15 @@ namespace Aras.Tools.SolutionUpgrade
 
             relatedFile.attachPhysicalFile(strPath2File);
 
-            Item strRes = item2Add.apply();
+            Item result = item2Add.apply();
 
             // A server error is reported as fault code -90, carrying the server's error string and
             // detail.
-            if (strRes.isError())
+            if (result.isError())
             {
                 throw new CItemException(-90,
-                                         strRes.getErrorString(),
-                                         strRes.getErrorDetail(),
+                                         result.getErrorString(),
+                                         result.getErrorDetail(),
                                          null);
             }
 

@@ -98,18 +98,18 @@ namespace Aras.Tools.SolutionUpgrade
 
         public ICollection FindReferencedElements(string depPkg)
         {
-            string strSql = String.Format(
+            string strAml = String.Format(
                           "<Item type='PackageDependsOn' levels='1' configPath='.|PackageReferencedElement' select='id|element_id,element_type,element_description' action='get'>"
                         + "<name>{0}</name><source_id>{1}</source_id></Item>"
                                 , depPkg, strIdSol);
             ArrayList result_list = new ArrayList();
             try
             {
-                XmlDocument doc = itemHelper.applyAML(strSql);
+                XmlDocument doc = itemHelper.applyAML(strAml);
                 XmlNodeList res_refs = doc.SelectNodes("//Item[@type='PackageReferencedElement']");
                 foreach(XmlNode node in res_refs) {
-                    XmlNode n_id_ = node.SelectSingleNode("element_id");
-                    if (n_id_==null || n_id_.InnerText.Trim().Length==0)
+                    XmlNode n_id = node.SelectSingleNode("element_id");
+                    if (n_id==null || n_id.InnerText.Trim().Length==0)
                     {
                         throw new CItemException(-1, "", "Referenced element doesn't have 'element_id' set", null);
                     }
@@ -120,7 +120,7 @@ namespace Aras.Tools.SolutionUpgrade
                     }
                     XmlNode n_descr = node.SelectSingleNode("element_description");
                     string descr = (n_descr == null || n_descr.InnerText.Trim().Length==0)? "" : n_descr.InnerText;
-                    ExportItem item = new ExportItem(descr, n_id_.InnerText, n_type.InnerText);
+                    ExportItem item = new ExportItem(descr, n_id.InnerText, n_type.InnerText);
                     result_list.Add(item);
                 }
             }
@@ -210,8 +210,8 @@ namespace Aras.Tools.SolutionUpgrade
                 {
                     if (ex.faultcode == 0 && bCreate)
                     {
-                        string strSql = "<Item type='PackageDefinition' action='add'><name>" + strSolName + "</name></Item>";
-                        doc = itemHelper.applyAML(strSql);
+                        string strAml = "<Item type='PackageDefinition' action='add'><name>" + strSolName + "</name></Item>";
+                        doc = itemHelper.applyAML(strAml);
                         needInit = true;
                     }
                     else
@@ -298,8 +298,8 @@ namespace Aras.Tools.SolutionUpgrade
         {
             try
             {
-                string strRes = "<Item action='get' type='" + strType + "' select='id'><name>" + strName + "</name></Item>";
-                XmlDocument doc = itemHelper.applyAML(strRes);
+                string strAml = "<Item action='get' type='" + strType + "' select='id'><name>" + strName + "</name></Item>";
+                XmlDocument doc = itemHelper.applyAML(strAml);
                 return doc.SelectSingleNode("//Item/id").InnerText;
             }
             catch (CItemException)
@@ -313,9 +313,9 @@ namespace Aras.Tools.SolutionUpgrade
         /// </summary>
         private void DeleteForm(string id)
         {
-            string strRes = "<Item type='View' action='delete' where=\"related_id='" + id + "'\" />"
+            string strAml = "<Item type='View' action='delete' where=\"related_id='" + id + "'\" />"
                 + "<Item type='Form' action='delete' id='" + id + "' />";
-            itemHelper.applyAML(strRes);
+            itemHelper.applyAML(strAml);
 
         }
 
@@ -395,7 +395,7 @@ namespace Aras.Tools.SolutionUpgrade
                                      + "<element_id>{0}</element_id><source_id>{1}</source_id></Item>"
                               ,relm.idName, dep_id);
                 try{
-                    XmlDocument resDoc=itemHelper.applyAML(aml);
+                    itemHelper.applyAML(aml);
                 }
                 catch (CItemException ex)
                 {

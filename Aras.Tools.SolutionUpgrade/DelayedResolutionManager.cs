@@ -104,23 +104,23 @@ namespace Aras.Tools.SolutionUpgrade
             {
                 XmlNode relatedItemId = node.ParentNode;
                 XmlNode ownerOfRelationships = relatedItemId.ParentNode.ParentNode;
-                string sql = "<Item type='" + ownerOfRelationships.Attributes["type"].Value + "'";
+                string aml = "<Item type='" + ownerOfRelationships.Attributes["type"].Value + "'";
                 if (ownerOfRelationships.Attributes["id"] == null && ownerOfRelationships.Attributes["where"] != null)
                 {
-                    sql += " where='" + System.Security.SecurityElement.Escape(ownerOfRelationships.Attributes["where"].Value) + "'";
+                    aml += " where='" + System.Security.SecurityElement.Escape(ownerOfRelationships.Attributes["where"].Value) + "'";
                 }
                 else
                 {
-                    sql += " id='" + ownerOfRelationships.Attributes["id"].Value + "'";
+                    aml += " id='" + ownerOfRelationships.Attributes["id"].Value + "'";
                 }
                 // version='0' keeps the deferred edit from creating a new generation of the owner.
-                sql += " action='edit' doGetItem='0' version='0'><Relationships>";
+                aml += " action='edit' doGetItem='0' version='0'><Relationships>";
                 XmlAttribute attrAction = node.OwnerDocument.CreateAttribute("action");
                 attrAction.Value = "add";
                 relatedItemId.Attributes.SetNamedItem(attrAction);
-                sql += relatedItemId.OuterXml;
-                sql += "</Relationships></Item>";
-                m_delayedAMLs.Add(sql);
+                aml += relatedItemId.OuterXml;
+                aml += "</Relationships></Item>";
+                m_delayedAMLs.Add(aml);
                 // Removal comes after OuterXml is read, because the relationship text has to be
                 // captured while the node still exists.
                 relatedItemId.ParentNode.RemoveChild(relatedItemId);
@@ -166,11 +166,11 @@ namespace Aras.Tools.SolutionUpgrade
                     }
                 }
 
-                string sql = "<Item type='" + ownerItemNode.Attributes["type"].Value + "' id='"
+                string aml = "<Item type='" + ownerItemNode.Attributes["type"].Value + "' id='"
                     + ownerItemNode.Attributes["id"].Value
                     + "' action='edit' doGetItem='0'><Relationships><Item type='Property' id='"
                     + prpNd.Attributes["id"].Value + "' action='edit'>" + amlElement + "</Item></Relationships></Item>";
-                m_delayedAMLs.Add(sql);
+                m_delayedAMLs.Add(aml);
                 // The placeholder keeps the property valid for the first import pass; the real
                 // value is restored by the deferred edit.
                 foreignPropNd.InnerText = FakedDataSource;

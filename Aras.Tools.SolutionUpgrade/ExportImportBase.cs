@@ -32,20 +32,20 @@ namespace Aras.Tools.SolutionUpgrade
         public static string GetPackagePath(XmlElement packageNode, string manifestFolder)
         {
             string pkgName=packageNode.GetAttribute("name");
-            string path_ = packageNode.GetAttribute("path");
-            if (path_.Trim().Length == 0)
+            string path = packageNode.GetAttribute("path");
+            if (path.Trim().Length == 0)
             {
-                path_ = ".\\";
+                path = ".\\";
             }
-            if (!System.IO.Path.IsPathRooted(path_))
+            if (!System.IO.Path.IsPathRooted(path))
             {
-                path_ = System.IO.Path.Combine(manifestFolder, path_);
+                path = System.IO.Path.Combine(manifestFolder, path);
             }
             if (IsCorePackage(pkgName))
             {
-                path_ = path_ + "\\" + pkgName.Replace(".", "\\");
+                path = path + "\\" + pkgName.Replace(".", "\\");
             }
-            return path_;
+            return path;
         }
 
         /// <summary>

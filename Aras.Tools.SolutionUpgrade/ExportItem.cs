@@ -23,9 +23,9 @@ namespace Aras.Tools.SolutionUpgrade
         /// <summary>
         /// Argument order is keyed name, id, type.
         /// </summary>
-        public ExportItem(string strName, string idName, string typeName)
+        public ExportItem(string keyedName, string idName, string typeName)
         {
-            this.keyedName = strName;
+            this.keyedName = keyedName;
             this.idName = idName;
             this.typeName = typeName;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Text.RegularExpressions;
 using System.Xml;
-using Guid = System.Guid;
 
 namespace Aras.Tools.SolutionUpgrade
 {
