@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using Aras.Tools.SolutionUpgrade;
 using System.IO;
 
 namespace Aras.Tools.SolutionUpgrade
@@ -29,7 +28,7 @@ namespace Aras.Tools.SolutionUpgrade
 
         public IList<DependencyCustomization> GetDependencyCustomizations()
         {
-            IList<DependencyCustomization> DependencyCustomizations = new List<DependencyCustomization>();
+            IList<DependencyCustomization> dependencyCustomizations = new List<DependencyCustomization>();
 
             foreach (XmlElement itemNode in configuration.SelectNodes("//item"))
             {
@@ -45,11 +44,11 @@ namespace Aras.Tools.SolutionUpgrade
                     var dependencyId = dependencyNode.Attributes["id"].Value;
                     var dependencyType = dependencyNode.Attributes["type"].Value;
 
-                    DependencyCustomizations.Add(new DependencyCustomization(itemType, itemId, dependencyType, dependencyId, action));
+                    dependencyCustomizations.Add(new DependencyCustomization(itemType, itemId, dependencyType, dependencyId, action));
                 }
             }
 
-            return DependencyCustomizations;
+            return dependencyCustomizations;
         }
 
         private static CustomizationAction ParseAction(string action)

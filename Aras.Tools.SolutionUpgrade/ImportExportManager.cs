@@ -69,7 +69,7 @@ namespace Aras.Tools.SolutionUpgrade
             ItemHelper = itemHelper ?? throw new ArgumentNullException(nameof(itemHelper));
             _context = context ?? throw new ArgumentNullException(nameof(context));
             iOWrapper = new IOWrapper();
-            string pathToWorkingDirec = context.WorkingDirectory;
+            string pathToWorkingDirectory = context.WorkingDirectory;
             string pathToManifestFile = context.ManifestFile;
 
             if (context.Action == ImportExport.Import)
@@ -80,7 +80,7 @@ namespace Aras.Tools.SolutionUpgrade
 
                 // For import, the working directory becomes the manifest file's folder, replacing
                 // the configured one.
-                pathToWorkingDirec = iOWrapper.DirectoryGetParentFullName(pathToManifestFile);
+                pathToWorkingDirectory = iOWrapper.DirectoryGetParentFullName(pathToManifestFile);
             }
 
             // -1 is passed through as a timeout value along with any positive value; 0 and other
@@ -93,7 +93,7 @@ namespace Aras.Tools.SolutionUpgrade
                 }
             }
             ManifestFilePath = pathToManifestFile;
-            _strPath2MfFileDir = pathToWorkingDirec;
+            _strPath2MfFileDir = pathToWorkingDirectory;
             if (!string.IsNullOrEmpty(pathToManifestFile) && iOWrapper.FileExists(pathToManifestFile))
             {
                 ManifestFile = new ManifestFile(pathToManifestFile);
@@ -441,9 +441,9 @@ namespace Aras.Tools.SolutionUpgrade
                     throw;
                 }
 
-                var warningMassage = _messagesFactory.GetWarningMessage();
-                warningMassage.Text = ResourceManager.ResourceManagerInstance.GetMessage("WarningTryToResolve", e.Message);
-                warningMassage.Execute();
+                var warningMessage = _messagesFactory.GetWarningMessage();
+                warningMessage.Text = ResourceManager.ResourceManagerInstance.GetMessage("WarningTryToResolve", e.Message);
+                warningMessage.Execute();
 
                 try
                 {
@@ -505,10 +505,10 @@ namespace Aras.Tools.SolutionUpgrade
                 }
 
                 batchAml.Append("</AML>");
-                var amlBatchSting = batchAml.ToString();
+                var amlBatchString = batchAml.ToString();
                 // The whole batch is sent as a single applyAML call. An error result is raised as
                 // an exception, which sends control to the one-by-one fallback in the catch block.
-                var batchResult = ItemHelper.Inn.applyAML(amlBatchSting);
+                var batchResult = ItemHelper.Inn.applyAML(amlBatchString);
                 if (batchResult.isError())
                 {
                     throw new CItemException(batchResult);
@@ -1392,12 +1392,12 @@ namespace Aras.Tools.SolutionUpgrade
             logWriter.WriteLine(ResourceManager.ResourceManagerInstance.GetMessage("ErrorMessageMessageEnd", ex.Message));
         }
 
-        private void ExportProc(SUExportContext exportContext, string dir2Import, Hashtable hashtab, string solutionName, TextWriter logWriter, ConcurrentDictionary<string, Lazy<Item>> requestDictionary, Dictionary<string, HashSet<string>> packageElementIdsByElementType)
+        private void ExportProc(SUExportContext exportContext, string dir2Import, Hashtable exportElements, string solutionName, TextWriter logWriter, ConcurrentDictionary<string, Lazy<Item>> requestDictionary, Dictionary<string, HashSet<string>> packageElementIdsByElementType)
         {
             logWriter.WriteLine(ResourceManager.ResourceManagerInstance.GetMessage("ExportSolutionName", solutionName));
             logWriter.WriteLine(ResourceManager.ResourceManagerInstance.GetMessage("StartOfExecutionDateTime", DateTime.Now.ToString(CultureInfo.InvariantCulture)));
 
-            int cnt = hashtab.Count;
+            int cnt = exportElements.Count;
 
             if (dir2Import != null)
                 ItemHelper.Folder = dir2Import;
@@ -1413,7 +1413,7 @@ namespace Aras.Tools.SolutionUpgrade
                 // Items are exported in parallel. Cancellation and error reporting are serialized
                 // through the two static locks, which are shared across every instance of this
                 // class.
-                Parallel.ForEach(hashtab.Values.Cast<ExportItem>().ToArray(),
+                Parallel.ForEach(exportElements.Values.Cast<ExportItem>().ToArray(),
                 new ParallelOptions { MaxDegreeOfParallelism = maxParallelism },
                 (item, loop, currentIndex) =>
                 {
@@ -1435,9 +1435,9 @@ namespace Aras.Tools.SolutionUpgrade
 
                     // currentIndex is zero-based, so it is incremented to give 1-based progress.
                     // The order is not sequential under parallelism.
-                    var message1 = ResourceManager.ResourceManagerInstance.GetMessage("ItemIndexOfCountTypeNameKeyedName", (++currentIndex).ToString(CultureInfo.InvariantCulture), cnt.ToString(CultureInfo.InvariantCulture), item.typeName,
+                    var progressMessage = ResourceManager.ResourceManagerInstance.GetMessage("ItemIndexOfCountTypeNameKeyedName", (++currentIndex).ToString(CultureInfo.InvariantCulture), cnt.ToString(CultureInfo.InvariantCulture), item.typeName,
                         item.keyedName);
-                    statusMessage.Text = message1;
+                    statusMessage.Text = progressMessage;
                     statusMessage.Execute();
                     try
                     {
@@ -1535,9 +1535,9 @@ namespace Aras.Tools.SolutionUpgrade
             }
 
             logWriter.WriteLine(ResourceManager.ResourceManagerInstance.GetMessage("EndOfExecutionDateTime", DateTime.Now.ToString(CultureInfo.InvariantCulture)));
-            var statusMessage2 = _messagesFactory.GetStatusMessage();
-            statusMessage2.Text = ResourceManager.ResourceManagerInstance.GetMessage("Completed");
-            statusMessage2.Execute();
+            var completedMessage = _messagesFactory.GetStatusMessage();
+            completedMessage.Text = ResourceManager.ResourceManagerInstance.GetMessage("Completed");
+            completedMessage.Execute();
         }
 
         public Hashtable GenerateHashtableFromManifest(string manifestFilePath)
@@ -1633,23 +1633,23 @@ namespace Aras.Tools.SolutionUpgrade
 
         public XmlDocument GetSolutions2Xml()
         {
-            var message = _messagesFactory.GetWarningMessage();
-            var message2 = _messagesFactory.GetErrorMessage();
+            var warningMessage = _messagesFactory.GetWarningMessage();
+            var errorMessage = _messagesFactory.GetErrorMessage();
             try
             {
                 var dom = ItemHelper.getSolutions();
                 if (dom == null)
                 {
-                    message.Text = ResourceManager.ResourceManagerInstance.GetMessage("TheDatabaseContainsNoPackageDefinitionsPleaseSelectAnotherDatabaseAndTryAgain");
-                    message.Execute();
+                    warningMessage.Text = ResourceManager.ResourceManagerInstance.GetMessage("TheDatabaseContainsNoPackageDefinitionsPleaseSelectAnotherDatabaseAndTryAgain");
+                    warningMessage.Execute();
                     return null;
                 }
                 return dom;
             }
             catch (CItemException e)
             {
-                message2.Text = ResourceManager.ResourceManagerInstance.GetMessage("ErrorMessageStringDetailCode", e.faultstring, e.faultdetail, e.faultcode.ToString(CultureInfo.InvariantCulture));
-                message2.Execute();
+                errorMessage.Text = ResourceManager.ResourceManagerInstance.GetMessage("ErrorMessageStringDetailCode", e.faultstring, e.faultdetail, e.faultcode.ToString(CultureInfo.InvariantCulture));
+                errorMessage.Execute();
                 using (var sw = new StreamWriter(_context.LogFilePath, true))
                 {
                     sw.WriteLine(ResourceManager.ResourceManagerInstance.GetMessage("ErrorMessageStringDetailCode", e.faultstring, e.faultdetail, e.faultcode.ToString(CultureInfo.InvariantCulture)));
@@ -1737,9 +1737,9 @@ namespace Aras.Tools.SolutionUpgrade
                 catch (ThreadAbortException e)
                 {
                     var innerMessage = ResourceManager.ResourceManagerInstance.GetMessage("ErrorMessageMessage", e.Message);
-                    var infoMessage1 = _messagesFactory.GetWarningMessage();
-                    infoMessage1.Text = innerMessage;
-                    infoMessage1.Execute();
+                    var warningMessage = _messagesFactory.GetWarningMessage();
+                    warningMessage.Text = innerMessage;
+                    warningMessage.Execute();
                     logWriter.WriteLine(innerMessage);
                 }
                 catch (AggregateException e)
@@ -1747,17 +1747,17 @@ namespace Aras.Tools.SolutionUpgrade
                     string innerMessages = string.Join(Environment.NewLine, e.Flatten().InnerExceptions.Select(e => e.Message));
 
                     var innerMessage = ResourceManager.ResourceManagerInstance.GetMessage("ErrorMessageMessage", innerMessages);
-                    var infoMessage2 = _messagesFactory.GetWarningMessage();
-                    infoMessage2.Text = innerMessage;
-                    infoMessage2.Execute();
+                    var warningMessage = _messagesFactory.GetWarningMessage();
+                    warningMessage.Text = innerMessage;
+                    warningMessage.Execute();
                     logWriter.WriteLine(innerMessage);
                 }
                 catch (SystemException e)
                 {
                     var innerMessage = ResourceManager.ResourceManagerInstance.GetMessage("ErrorMessageMessage", e.Message);
-                    var infoMessage3 = _messagesFactory.GetWarningMessage();
-                    infoMessage3.Text = innerMessage;
-                    infoMessage3.Execute();
+                    var warningMessage = _messagesFactory.GetWarningMessage();
+                    warningMessage.Text = innerMessage;
+                    warningMessage.Execute();
                     logWriter.WriteLine(innerMessage);
                 }
                 finally
@@ -2098,10 +2098,10 @@ namespace Aras.Tools.SolutionUpgrade
             XmlDocument actionXmlDom = new XmlDocument();
             actionXmlDom.LoadXml(amlToApply);
 
-            XmlDocument actionResponceXmlDom = new XmlDocument();
-            ItemHelper.Inn.getConnection().CallAction(actionName, actionXmlDom, actionResponceXmlDom);
+            XmlDocument actionResponseXmlDom = new XmlDocument();
+            ItemHelper.Inn.getConnection().CallAction(actionName, actionXmlDom, actionResponseXmlDom);
 
-            var actionResult = actionResponceXmlDom.OuterXml;
+            var actionResult = actionResponseXmlDom.OuterXml;
             // An empty response becomes an error Item, so callers can always check isError.
             if (string.IsNullOrEmpty(actionResult))
             {
